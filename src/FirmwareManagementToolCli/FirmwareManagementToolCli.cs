@@ -136,7 +136,7 @@ namespace FirmwareManagementToolCli
             if (options.Sign)
             {
                 string chosenCertificate = null;
-                string user = WindowsIdentity.GetCurrent().Name;
+                string user = Environment.UserName;
 
                 if (!string.IsNullOrEmpty(options.CertificateName))
                 {
@@ -313,11 +313,7 @@ namespace FirmwareManagementToolCli
                 // leave an escaped quote in the argument.
                 string fixedPath = Path.GetFullPath(path.TrimEnd('\"'));
 
-                // Throws for a path that does not exist, so a missing top-level path ends the
-                // program with an exception instead of the message below.
-                FileAttributes attr = File.GetAttributes(fixedPath);
-
-                if (attr.HasFlag(FileAttributes.Directory))
+                if (Directory.Exists(fixedPath))
                 {
                     list.AddRange(LoadFilesFromFolder(fixedPath));
                 }

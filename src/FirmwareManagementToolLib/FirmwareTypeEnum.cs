@@ -1,0 +1,9 @@
+namespace FirmwareManagementToolLib
+{
+    public enum FirmwareTypeEnum
+    {
+        Unknown,
+        Bootloader,
+        Application
+    }
+}
