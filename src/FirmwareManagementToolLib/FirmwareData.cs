@@ -13,11 +13,12 @@ namespace FirmwareManagementToolLib
     /// </summary>
     public class FirmwareData
     {
-        internal const int VersionOffset = 0x20;
-        internal const int FlagsOffset = 0x40;
-        internal const int SignatureOffset = 0x44;
+        private const int TextSize = 32;
+        private const int VersionOffset = TextSize;
+        private const int FlagsOffset = 2 * TextSize;
+        internal const int SignatureOffset = FlagsOffset + 4;
         internal const int SignatureSize = 64;
-        internal const int HeaderSize = SignatureOffset + SignatureSize;
+        private const int HeaderSize = SignatureOffset + SignatureSize;
 
         public string ImagePath { get; private set; }
         public uint StartAddress { get; private set; }
@@ -133,14 +134,14 @@ namespace FirmwareManagementToolLib
 
         private void WriteText(string text, int offset)
         {
-            byte[] bytes = new byte[VersionOffset];
+            byte[] bytes = new byte[TextSize];
             Encoding.ASCII.GetBytes(text ?? "").Take(bytes.Length).ToArray().CopyTo(bytes, 0);
             bytes.CopyTo(Image, offset);
         }
 
         private string ReadText(int offset)
         {
-            return Encoding.ASCII.GetString(Image, offset, VersionOffset).Split('\0')[0];
+            return Encoding.ASCII.GetString(Image, offset, TextSize).Split('\0')[0];
         }
     }
 }
