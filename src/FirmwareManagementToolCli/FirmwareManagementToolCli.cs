@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FirmwareManagementToolLib;
-using System.Security.Principal;
 using System.IO;
 using System.Reflection;
 
