@@ -69,9 +69,9 @@ namespace FirmwareManagementToolCli
                 if (!string.IsNullOrEmpty(options.ImageIdentifier))
                 {
                     FirmwareTypeEnum firmwareType = FirmwareTypeName.GetFirmwareType(options.ImageVersion);
-                    byte[] add = { (byte)options.AdditionalFlags,0,0,0 };
+                    byte[] additionalFlags = { (byte)options.AdditionalFlags,0,0,0 };
                     fw = new FirmwareData(imagePath, options.ImageIdentifier, options.ImageVersion,
-                        firmwareType, add);
+                        firmwareType, additionalFlags);
                 }
                 else
                 {
@@ -349,11 +349,11 @@ namespace FirmwareManagementToolCli
 
         private static string Version()
         {
-            var os_version = Assembly.GetExecutingAssembly().GetName().Version;
+            var assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
             // Build is taken as days since 1 January 2000 and revision as two-second steps since
             // midnight, e.g. build 7000 and revision 21600 give 2019-03-01 12:00:00.
-            DateTime release_date = new DateTime(2000, 1, 1).AddDays(os_version.Build).AddSeconds(os_version.Revision * 2);
-            return string.Format("{0} ({1})", os_version, release_date);
+            DateTime release_date = new DateTime(2000, 1, 1).AddDays(assemblyVersion.Build).AddSeconds(assemblyVersion.Revision * 2);
+            return string.Format("{0} ({1})", assemblyVersion, release_date);
         }
     }
 
