@@ -26,7 +26,6 @@ namespace FirmwareManagementToolCli
                 .WithParsed(o =>
                     {
                         options = o;
-                        return;
                     });
 
             Console.WriteLine("FirmwareManagementToolLib version: " + _fwMngt.GetFirmwareManagementToolLibVersion() +
@@ -190,7 +189,7 @@ namespace FirmwareManagementToolCli
                     Console.WriteLine("Signing firmwares succeeded ...");
                     foreach (var fwdata in _firmwareDatas)
                     {
-                        Console.WriteLine(fwdata.GetImageInformation(false) + "");
+                        Console.WriteLine(fwdata.GetImageInformation(false));
                     }
                 }
                 else
@@ -294,11 +293,10 @@ namespace FirmwareManagementToolCli
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The message is dropped; the caller only learns false and reports the image as
                 // failed.
-                string _m = ex.Message;
                 return false;
             }
         }
